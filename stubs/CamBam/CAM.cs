@@ -41,8 +41,8 @@ namespace CamBam.CAM
 		[XmlIgnore] public MachineOpStatus MachineOpStatus { get; set; }
 		[XmlIgnore] public ToolpathSequence Toolpaths2 { get; set; }
 
-		internal IEnumerable<PropertyInfo> CBValueProperties =>
-			GetType().GetProperties().Where(p => typeof(ICBValue).IsAssignableFrom(p.PropertyType));
+		internal static IEnumerable<PropertyInfo> CBValueProperties(System.Type type) =>
+			type.GetProperties().Where(p => typeof(ICBValue).IsAssignableFrom(p.PropertyType));
 
 		public virtual MachineOp Clone() => (MachineOp)MemberwiseClone();
 		public virtual string MOPTypeName => GetType().Name;
@@ -65,7 +65,7 @@ namespace CamBam.CAM
 
 		void EvaluateAll()
 		{
-			foreach (PropertyInfo p in CBValueProperties) EvaluateCBValue(p.Name);
+			foreach (PropertyInfo p in CBValueProperties(GetType())) EvaluateCBValue(p.Name);
 		}
 
 		/// <summary>The host's "generate toolpaths".</summary>
@@ -98,7 +98,7 @@ namespace CamBam.CAM
 		/// <summary>Clears every cached value; the toolpaths must be generated again.</summary>
 		public virtual void Update()
 		{
-			foreach (PropertyInfo p in CBValueProperties) {
+			foreach (PropertyInfo p in CBValueProperties(GetType())) {
 				ICBValue v = (ICBValue)p.GetValue(this, null);
 				v.ClearCache();
 				p.SetValue(this, v, null);
@@ -141,9 +141,7 @@ namespace CamBam.CAM
 			Part = src.Part;
 			_CADFile = src._CADFile;
 			PrimitiveIds.AddRange(src.PrimitiveIds);
-			foreach (PropertyInfo p in typeof(MachineOp).GetProperties().Where(p => typeof(ICBValue).IsAssignableFrom(p.PropertyType))) {
-				p.SetValue(this, p.GetValue(src, null), null);
-			}
+			foreach (PropertyInfo p in CBValueProperties(typeof(MachineOp))) p.SetValue(this, p.GetValue(src, null), null);
 		}
 	}
 

@@ -17,7 +17,6 @@ namespace CamBam.Geom
 		public static Point3F Undefined => new Point3F(double.NaN, double.NaN, double.NaN);
 		public bool IsUndefined => double.IsNaN(X) || double.IsNaN(Y) || double.IsNaN(Z);
 		public static explicit operator Point2F(Point3F p) => new Point2F(p.X, p.Y);
-		public override string ToString() => $"({X}, {Y}, {Z})";
 	}
 
 	public struct Vector2F
