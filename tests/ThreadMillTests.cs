@@ -156,11 +156,11 @@ public class ThreadMillTests
 		Assert.Contains("( $mop.targetdepth = -12.0 )", gcode);
 		Assert.Contains("( $mop.depthincrement = 1.5 )", gcode);
 		// Each hole's path ends with the lead-out at its centre, at the target depth; nearest hole next.
-		var ends = Moves(gcode).Where(m => m.Z == -12 && m.G != "G0").Select(m => m.X);
-		Assert.Equal(new[] { 0.0, 20, 40 }, ends);
+		IEnumerable<double> HoleEnds() => Moves(MachineOpToGCode.Write(Drawing)).Where(m => m.Z == -12 && m.G != "G0").Select(m => m.X);
+		Assert.Equal(new[] { 0.0, 20, 40 }, HoleEnds());
 		op.OptimisationMode = new CBValue<OptimisationModeOptions>(OptimisationModeOptions.Off);
 		op.PropertyChanged("OptimisationMode", op.OptimisationMode);
-		Assert.Equal(new[] { 0.0, 40, 20 }, Moves(MachineOpToGCode.Write(Drawing)).Where(m => m.Z == -12 && m.G != "G0").Select(m => m.X));
+		Assert.Equal(new[] { 0.0, 40, 20 }, HoleEnds());
 
 		// (direction of the helix arcs, whether the path ends at the target) for each setting.
 		(string, bool) Path(Action<MOPThreading> set)
