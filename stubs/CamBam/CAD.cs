@@ -114,13 +114,12 @@ namespace CamBam.CAD
 		/// <summary>A point within tolerance of the last one only replaces the last one's bulge.</summary>
 		public void Add(double x, double y, double z, double bulge, double tolerance)
 		{
-			Point3F p = new Point3F(x, y, z);
 			PolylineItem last = Points.LastOrDefault();
 			if (last != null && Math.Abs(last.Point.X - x) <= tolerance && Math.Abs(last.Point.Y - y) <= tolerance
 				&& Math.Abs(last.Point.Z - z) <= tolerance) {
 				last.Bulge = bulge;
 			} else {
-				Add(p, bulge);
+				Add(new Point3F(x, y, z), bulge);
 			}
 		}
 

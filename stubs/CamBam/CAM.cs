@@ -263,16 +263,16 @@ namespace CamBam.CAM
 					Move("G1", b, feed);
 				} else {
 					Point3F c = Polyline.ArcCentre(a, b, bulge);
-					string format = PostProcessor.NumberFormat;
-					Move(bulge < 0 ? "G2" : "G3", b, feed, " I" + (c.X - a.X).ToString(format, CultureInfo.InvariantCulture)
-						+ " J" + (c.Y - a.Y).ToString(format, CultureInfo.InvariantCulture));
+					Move(bulge < 0 ? "G2" : "G3", b, feed, c.X - a.X, c.Y - a.Y);
 				}
 			}
 		}
 
-		void Move(string g, Point3F to, double feed = double.NaN, string arc = "")
+		/// <summary>i and j: the arc's centre relative to the start, always written; NaN for no arc.</summary>
+		void Move(string g, Point3F to, double feed = double.NaN, double i = double.NaN, double j = double.NaN)
 		{
 			string format = PostProcessor.NumberFormat;
+			string arc = double.IsNaN(i) ? "" : " I" + i.ToString(format, CultureInfo.InvariantCulture) + " J" + j.ToString(format, CultureInfo.InvariantCulture);
 			string words = _gcode.Word("X", to.X, format) + _gcode.Word("Y", to.Y, format) + _gcode.Word("Z", to.Z, format) + arc;
 			if (words != "") _out.AppendLine(g + words + _gcode.Word("F", feed, format));
 			_at = to;
