@@ -603,7 +603,7 @@ namespace ThreadingMOP
 			if (!OptimisationMode.IsCacheSet) {
 				EvaluateCBValue("OptimisationMode");
 			}
-			if (!OptimisationMode.IsCacheSet) {
+			if (!Transform.IsCacheSet) {
 				EvaluateCBValue("Transform");
 			}
 			bool optimise = true;
@@ -743,7 +743,7 @@ namespace ThreadingMOP
 
 
 		/// <summary>
-		/// Drops all cached points, diameters and spirals and re-arms the one-time warnings. The
+		/// Drops all cached points, diameters, spirals and cut widths and re-arms the one-time warnings. The
 		/// automatic diameter flag is set again when HoleDiameter is next evaluated as auto.
 		/// </summary>
 		public override void Update()
@@ -751,6 +751,7 @@ namespace ThreadingMOP
 			this._SpiralPolylines = null;
 			this._HoleDiameters = null;
 			_points = null;
+			_CutWidths = null;
 			this.auto_hole_diameter = false;
 			this.done_spiral_warning = false;
 			this.done_spiral_warning2 = false;
@@ -1086,7 +1087,7 @@ namespace ThreadingMOP
 		}
 
 		/// <summary>
-		/// Built once and cached. Each entry is a tool-wide band over the last five points of a
+		/// Built once and cached until Update. Each entry is a tool-wide band over the last five points of a
 		/// hole's path, set just below its lowest Z.
 		/// </summary>
 		public override List<Surface> GetCutWidths()
@@ -1095,8 +1096,6 @@ namespace ThreadingMOP
 				return this._CutWidths;
 			}
 
-			_CutWidths = new List<Surface>();
-
 			_EvaluateDependencies();
 			if (_points == null) {
 				_points = GetPointList();
@@ -1104,6 +1103,7 @@ namespace ThreadingMOP
 			if (_points == null) {
 				return null;
 			}
+			_CutWidths = new List<Surface>();
 			foreach (Point3F pt in _points) {
 				double holediameter;
 				if (auto_hole_diameter) {

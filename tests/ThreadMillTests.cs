@@ -217,6 +217,11 @@ public class ThreadMillTests
 			Assert.NotEmpty(widths[i].Points);
 			Assert.All(widths[i].Points, p => Assert.True(Distance(p, i * 20, 0) <= 5 + 1e-9 && Math.Abs(p.Z + 12.001) < 1e-9));
 		}
+		// A changed depth builds them anew.
+		op.TargetDepth = new CBValue<double>(-6);
+		op.PropertyChanged("TargetDepth", op.TargetDepth);
+		op.GenerateToolpaths();
+		Assert.All(op.GetCutWidths()[0].Points, p => Assert.Equal(-6.001, p.Z, 9));
 	}
 
 	[Fact]
