@@ -15,14 +15,14 @@ namespace ThreadingMOP
     public class ThreadingMOPPlugin
     {
         /// <summary>
-        /// This static method is called by CamBam after the plugin assembly
-        /// is loaded.  A reference to the instance of the CamBamUI class
-        /// is passed as a parameter.
+        /// Keeps the UI reference because the menu click handler is static and needs the active
+        /// view later.
         /// </summary>
         private static CamBamUI _cbui;
         /// <summary>
-        /// Keeps the UI reference because the menu click handler is static and needs the active
-        /// view later.
+        /// This static method is called by CamBam after the plugin assembly
+        /// is loaded.  A reference to the instance of the CamBamUI class
+        /// is passed as a parameter.
         /// </summary>
         public static void InitPlugin(CamBamUI ui)
         {
