@@ -384,11 +384,11 @@ namespace ThreadingMOP
 
 			bool do_reverse = false;
 			bool left_hand = (this.ThreadHandedness.Cached == ThreadHandednessOptions.LeftHand);
-			// Climb milling with a spindle that turns the other way (-1), or conventional milling
+			// Climb milling with a counter-clockwise spindle, or conventional milling
 			// with a clockwise spindle, reverses the path. An outside thread flips the choice
 			// again, because the cutter then sits on the other side of the wall.
 			if ((this.MillingDirection.Cached == MillingDirectionOptions.Climb
-			  && (int)this.SpindleDirection.Cached == -1)
+			  && this.SpindleDirection.Cached == SpindleDirectionOptions.CCW)
 			 || (this.MillingDirection.Cached == MillingDirectionOptions.Conventional
 			  && this.SpindleDirection.Cached == SpindleDirectionOptions.CW)) {
 				do_reverse = true;
