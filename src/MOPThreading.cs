@@ -376,9 +376,8 @@ namespace ThreadingMOP
 		/// </summary>
 		private Polyline _GenerateSpiral(double hole_diameter)
 		{
-			// The number of arcs per turn. Each step sweeps 360 / 3 = 120 degrees, and ang_inc
-			// below is set to match.
-			const double angle_deg = 3.0;
+			// The number of arcs per turn. Each step sweeps 360 / 3 = 120 degrees.
+			const double arcs_per_turn = 3.0;
 			double dist_inc = 0;
 			double tolerance = CamBamConfig.Defaults.GeneralTolerance;
 
@@ -446,14 +445,14 @@ namespace ThreadingMOP
 			double x = 0, y = 0, z = 0;
 			double angle = 0;
 			// Negative, so a right-hand thread turns clockwise. Left hand flips the sign.
-			double ang_inc = (-Math.PI * 2.0) / 3.0;
+			double ang_inc = (-Math.PI * 2.0) / arcs_per_turn;
 			if (left_hand) {
 				ang_inc = -ang_inc;
 			}
 
 			// Z drop for each 120 degree arc. For example, a step of 1.5 per turn gives 0.5 per
 			// arc.
-			double dist_per_arc_angle = dist_inc / angle_deg;
+			double dist_per_arc_angle = dist_inc / arcs_per_turn;
 			
 			// We'll be spiralling down to the target z
 			double zstart = GetZStart();
