@@ -918,15 +918,15 @@ namespace ThreadingMOP
 		{
 			// The hole is never drawn smaller than the tool diameter.
 			double holediam = ToolDiameter.Cached;
-			double diameter3 = 0;
+			double diameter = 0;
 			if (auto_hole_diameter) {
-				diameter3 = _HoleDiameters[point];
+				diameter = _HoleDiameters[point];
 			}
 			else {
-				diameter3 = 
+				diameter = 
 					HoleDiameter.Cached - _GetRoughingClearance() * 2;
 			}
-			holediam = Math.Max(diameter3, holediam);
+			holediam = Math.Max(diameter, holediam);
 			return holediam;
 		}
 		
